@@ -181,15 +181,17 @@ namespace RenbeVel
 		public void Stop()
 		{
 			// The flag stays true after a stop, so a second Stop is a no-op until Start resets it.
-			if ((_workerThread == null)||(_workerThreadAbortFlag)) return;
+			// The worker sets _workerThread to null when it leaves, so wait on the thread itself.
+			Thread workerThread = _workerThread;
+			if ((workerThread == null)||(_workerThreadAbortFlag)) return;
 			_workerThreadAbortFlag = true;
 			int t = Environment.TickCount;
-			while (_workerThread.ThreadState == ThreadState.Running)
+			while (workerThread.ThreadState == ThreadState.Running)
 			{
 				Thread.Sleep(100); // so wird die CPU nicht unnötig belastet...
-				if ((Environment.TickCount - t > 500)&&(_workerThread.ThreadState == ThreadState.Running))
+				if ((Environment.TickCount - t > 500)&&(workerThread.ThreadState == ThreadState.Running))
 				{
-					_workerThread.Abort();
+					workerThread.Abort();
 				}
 			}
 
