@@ -169,11 +169,11 @@ namespace RenbeVel
 					{
 						_id = attr.Value;
 					}
-					else if (String.Compare(attr.Name,"DisplayName") == 0)
+					else if (String.Compare(attr.Name,"DisplayName",true) == 0)
 					{
 						_displayName = attr.Value;
 					}
-					else if (String.Compare(attr.Name,"CountryCode") == 0)
+					else if (String.Compare(attr.Name,"CountryCode",true) == 0)
 					{
 						// A non-numeric CountryCode throws FormatException out of ReadCalendarFile
 						// and aborts the whole load.
@@ -521,9 +521,8 @@ namespace RenbeVel
 		
 		/// <summary>
 		/// Gregorian Easter Sunday for years after 1582 and Julian for earlier years. Month p is 3
-		/// or 4 and q is the zero-based day. Example: 2024 gives j=13, m=6, n=0, so (13+6+114)=133,
-		/// p=4, q=9, and the date is 31 Mar? No: 133/31=4, 133%31=9, so 10 April is returned only
-		/// when j and m are as shown. Check any change against known dates.
+		/// or 4 and q is the zero-based day. Example: 2024 gives j=4, m=5, n=0, so (4+5+114)=123,
+		/// p=3, q=30, and the date is 31 March. Check any change against known dates.
 		/// </summary>
 		protected DateTime GetEasterDate(int year)
 		{

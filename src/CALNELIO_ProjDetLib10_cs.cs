@@ -54,12 +54,12 @@ namespace RenbeVel
 
 		internal void SetBezeichnung(string value)
 		{
-			_bezeichnung = value.Trim();
+			_bezeichnung = value.TrimEnd('\0').Trim();
 		}
 
 		internal void SetGewerk(string value)
 		{
-			_gewerk = value.Trim();
+			_gewerk = value.TrimEnd('\0').Trim();
 		}
 
 		/// <summary>
@@ -72,7 +72,7 @@ namespace RenbeVel
 
 		internal void SetStatus(string value)
 		{
-			_status = value.Trim();
+			_status = value.TrimEnd('\0').Trim();
 		}
 
 		#region IProjectDetailEventArg Members
@@ -138,7 +138,7 @@ namespace RenbeVel
 
 		public ProjectsDetailsThread()
 		{
-			_projects = new ArrayList();
+			_projects = ArrayList.Synchronized(new ArrayList());
 			_workerThread = null;
 		}
 		~ProjectsDetailsThread()
@@ -215,7 +215,8 @@ namespace RenbeVel
 			{
 				// Checked between files only. A file that is being read is finished before the
 				// flag takes effect.
-				if (_workerThreadAbortFlag == true) break;
+				// A worker that Start has replaced stops here too, as Start resets the flag.
+				if ((_workerThreadAbortFlag == true)||(_workerThread != Thread.CurrentThread)) break;
 
 				try 
 				{
@@ -256,9 +257,9 @@ namespace RenbeVel
 
 			}
 			// Raised here when the loop finishes normally. After a Stop, ThreadStopped can fire
-			// from both threads.
+			// from both threads. Only this worker's own reference is cleared, not a newer one.
 			if (ThreadStopped != null) ThreadStopped();
-			_workerThread = null;
+			Interlocked.CompareExchange(ref _workerThread,null,Thread.CurrentThread);
 		}
 
 	}
@@ -358,6 +359,7 @@ namespace RenbeVel
 		public bool IsValidSmtpServer(string smtpServerAddress)
 		{
 			bool retVal = false;
+			TcpClient client = null;
 			try
 			{
 				// und testen, ob dieser m ailserver tatsächlich erreichbar ist...
@@ -365,10 +367,8 @@ namespace RenbeVel
 				if (host.AddressList.Length > 0)
 				{
 					// und nochmal explizit testen, ob der SMTP Server anzusprechen ist
-					TcpClient client;
 					client = new TcpClient();
 					client.Connect(smtpServerAddress,25); // punktum.
-					client.Close();
 					retVal = true;
 				}
 			}
@@ -376,6 +376,13 @@ namespace RenbeVel
 			{
 				if (Error != null) Error(Ex.Message);
 				retVal = false;
+			}
+			finally
+			{
+				if (client != null)
+				{
+					client.Close();
+				}
 			}
 			return retVal;
 		}
@@ -427,9 +434,9 @@ namespace RenbeVel
 				ns = client.GetStream();
 				sr = new StreamReader(ns);
 				sr.ReadLine();
-				// Lines end with LF only and are encoded as ASCII, so non-ASCII characters in
+				// Lines end with CRLF and are encoded as ASCII, so non-ASCII characters in
 				// credentials become '?'.
-				string buf = String.Format("user {0}\n",userName);
+				string buf = String.Format("user {0}\r\n",userName);
 				byte[] b = Encoding.ASCII.GetBytes(buf.ToCharArray());
 				ns.Write(b,0,b.Length);
  				if (sr.ReadLine().IndexOf("-ERR") >= 0)
@@ -437,7 +444,7 @@ namespace RenbeVel
 					if (Error != null) Error("POP3-Server login failure.");
 					return -1;
 				}
-				buf = String.Format("pass {0}\n",password);
+				buf = String.Format("pass {0}\r\n",password);
 				b = Encoding.ASCII.GetBytes(buf.ToCharArray());
 				ns.Write(b,0,b.Length);
 				if (sr.ReadLine().IndexOf("-ERR") >= 0)
@@ -445,7 +452,7 @@ namespace RenbeVel
 					if (Error != null) Error("POP3-Server login failure.");
 					return -1;
 				}
-				buf = String.Format("stat\n");
+				buf = String.Format("stat\r\n");
 				b = Encoding.ASCII.GetBytes(buf.ToCharArray());
 				ns.Write(b,0,b.Length);
 				sr.ReadLine();

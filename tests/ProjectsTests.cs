@@ -42,6 +42,7 @@ namespace RenbeVel.Tests
 			Assert.Equal(new object[] { 0,project,"Rathaus Nord","Elektro","Angebot",7 },
 				new object[] { details[0].Index,details[0].Projekt,details[0].Bezeichnung,details[0].Gewerk,details[0].Status,details[0].NumPositionen });
 			Assert.Equal(new object[] { 2,0 },new object[] { details[1].Index,details[1].NumPositionen });
+			Assert.Equal("",details[1].Bezeichnung + details[1].Gewerk + details[1].Status);
 		}
 
 		[Fact]
@@ -71,6 +72,40 @@ namespace RenbeVel.Tests
 
 			Assert.InRange(events,1,files - 1);
 			Assert.True(stops >= 1);
+		}
+
+		[Fact]
+		public void RestartWhileAnEventRunsLeavesTheNewWorkerStoppable()
+		{
+			int events = 0;
+			int stops = 0;
+			ManualResetEvent[] entered = { new ManualResetEvent(false),new ManualResetEvent(false) };
+			ManualResetEvent[] release = { new ManualResetEvent(false),new ManualResetEvent(false) };
+			ProjectsDetailsThread reader = new ProjectsDetailsThread();
+			reader.ProjectDetail += delegate(IProjectDetailEventArg arg)
+			{
+				int n = Interlocked.Increment(ref events) - 1;
+				if (n < 2)
+				{
+					entered[n].Set();
+					release[n].WaitOne(10000);
+				}
+			};
+			reader.ThreadStopped += delegate() { Interlocked.Increment(ref stops); };
+			string project = WriteProject(1,"A","B","C");
+			reader.AddProject(project);
+			reader.AddProject(project);
+			reader.Start();
+			Assert.True(entered[0].WaitOne(10000));
+			reader.Start();
+			Assert.True(entered[1].WaitOne(10000));
+			release[0].Set();
+			for (int i = 0; (i < 100)&&(stops < 2); i++) Thread.Sleep(100);
+
+			Assert.Equal(new int[] { 2,2 },new int[] { events,stops });
+			reader.Stop();
+			Assert.Equal(3,stops);
+			release[1].Set();
 		}
 	}
 }
