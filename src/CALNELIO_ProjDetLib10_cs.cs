@@ -362,7 +362,7 @@ namespace RenbeVel
 			TcpClient client = null;
 			try
 			{
-				// und testen, ob dieser m ailserver tatsächlich erreichbar ist...
+				// und testen, ob dieser Mailserver tatsächlich erreichbar ist...
 				IPHostEntry host = Dns.GetHostByName(smtpServerAddress);
 				if (host.AddressList.Length > 0)
 				{
@@ -437,7 +437,7 @@ namespace RenbeVel
 				// Lines end with CRLF and are encoded as ASCII, so non-ASCII characters in
 				// credentials become '?'.
 				string buf = String.Format("user {0}\r\n",userName);
-				byte[] b = Encoding.ASCII.GetBytes(buf.ToCharArray());
+				byte[] b = Encoding.ASCII.GetBytes(buf);
 				ns.Write(b,0,b.Length);
  				if (sr.ReadLine().IndexOf("-ERR") >= 0)
 				{
@@ -445,15 +445,15 @@ namespace RenbeVel
 					return -1;
 				}
 				buf = String.Format("pass {0}\r\n",password);
-				b = Encoding.ASCII.GetBytes(buf.ToCharArray());
+				b = Encoding.ASCII.GetBytes(buf);
 				ns.Write(b,0,b.Length);
 				if (sr.ReadLine().IndexOf("-ERR") >= 0)
 				{
 					if (Error != null) Error("POP3-Server login failure.");
 					return -1;
 				}
-				buf = String.Format("stat\r\n");
-				b = Encoding.ASCII.GetBytes(buf.ToCharArray());
+				buf = "stat\r\n";
+				b = Encoding.ASCII.GetBytes(buf);
 				ns.Write(b,0,b.Length);
 				sr.ReadLine();
 			}
