@@ -227,7 +227,7 @@ namespace RenbeVel
 					buf = new byte[2048];
 					// Only the first 2048 bytes are read. A shorter file leaves zeros, which turn
 					// into empty strings and a count of 0.
-					f.Read(buf,0,2048);
+					f.Read(buf,0,buf.Length);
 					f.Close();
 					f = null;
 					encoding = Encoding.Default;
